@@ -28,7 +28,7 @@ app.MapGet("/Certificate/GetCertificateEndTime", (string domain) =>
         return Results.Json(new { errMsg = "no certificate for this domain" });
     }
 
-    var file = Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Order().First(file => file.EndsWith(".pem") || file.EndsWith(".crt"));
+    var file = Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Order().First(path => path.EndsWith(".pem") || path.EndsWith(".crt"));
     using var certificate = X509CertificateLoader.LoadCertificateFromFile(file);
     return Results.Json(new DateTimeOffset(certificate.NotAfter.ToUniversalTime()));
 });
