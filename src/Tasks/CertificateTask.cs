@@ -101,6 +101,7 @@ namespace CertDeployTool.Tasks
                                     // steps below are skipped for this domain.
                                     certificateFile = null;
                                     logger.LogError(dtoCertificate.Domain + "证书下载失败");
+                                    IOHelper.DeleteDirectory(certificateDirectory);
                                 }
 
                                 if (certificateFile != null)
@@ -121,8 +122,8 @@ namespace CertDeployTool.Tasks
                                             File.Move(file, certFile, true);
                                         }
 
-                                        // The temporary folder is removed only on success; when no
-                                        // files are found it stays on disk.
+                                        // The temporary folder is removed after a deploy or a failed
+                                        // download; when no files are found it stays on disk.
                                         IOHelper.DeleteDirectory(certificateDirectory);
 
                                         if (!string.IsNullOrEmpty(dtoCertificate.ReloadCommand))
