@@ -27,7 +27,7 @@ namespace CertDeployTool.Tasks
 
             ScheduleTaskBuilder.Builder(this);
             // Keeps the service alive until shutdown while the scheduler fires Run.
-            await Task.Delay(-1, stoppingToken);
+            await Task.Delay(Timeout.Infinite, stoppingToken);
         }
 
         /// <summary>
