@@ -76,14 +76,11 @@ namespace CertDeployTool.Tasks
                                 var rootDirectory = Directory.GetCurrentDirectory().Replace("\\", "/");
                                 var rootFiles = "/files/";
 
-                                var certificateDirectory = "";
-                                var certificateFile = "";
-
                                 // A fresh GUID folder per run keeps archives of different domains
                                 // and runs from mixing under files.
                                 var guid = Guid.NewGuid();
-                                certificateDirectory = rootDirectory + rootFiles + guid.ToString() + "/";
-                                certificateFile = certificateDirectory + "certificate.zip";
+                                var certificateDirectory = rootDirectory + rootFiles + guid.ToString() + "/";
+                                var certificateFile = certificateDirectory + "certificate.zip";
 
                                 try
                                 {
