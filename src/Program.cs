@@ -26,9 +26,9 @@ namespace CertDeployTool
                     services.AddDistributedMemoryCache();
 
                     services
-                    .AddHttpClient("", options =>
+                    .AddHttpClient("", client =>
                     {
-                        options.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
+                        client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
                     })
                     .ConfigurePrimaryHttpMessageHandler(() =>
                     {
@@ -43,9 +43,9 @@ namespace CertDeployTool
 
                     services.AddTransient<CertSvcHandler>();
                     services
-                    .AddHttpClient("CertSvc", options =>
+                    .AddHttpClient("CertSvc", client =>
                     {
-                        options.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
+                        client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
                     })
                     .ConfigurePrimaryHttpMessageHandler(() =>
                     {
